@@ -241,7 +241,6 @@ namespace StreamSentinel {
 			this.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(192)))), ((int)(((byte)(0)))));
 			this.ClientSize = new System.Drawing.Size(260, 65);
 			this.ControlBox = false;
-			this.Enabled = false;
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
 			this.ImeMode = System.Windows.Forms.ImeMode.Off;
 			this.MaximizeBox = false;

@@ -892,7 +892,7 @@ namespace StreamSentinel
         {
             /* check os platform */
             OperatingSystem osinfo = Environment.OSVersion;
-            if (osinfo.Platform != System.PlatformID.Win32NT) {
+            if (osinfo.Platform != System.PlatformID.Win32NT && osinfo.Platform != System.PlatformID.Unix) {
                 MessageBox.Show("Необходима Windows NT/2K/XP/Vista");
                 return;
             }
