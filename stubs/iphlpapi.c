@@ -2,7 +2,7 @@
  * Stand-in for iphlpapi.dll under Mono on Linux: AllocateAndGetTcpExTableFromStack builds the
  * extended TCP table from /proc/net/tcp. The table is a DWORD count followed by rows of six
  * DWORDs (state, local address, local port, remote address, remote port, process id), allocated
- * with malloc so that Marshal.FreeHGlobal frees it.
+ * with malloc so that the kernel32 stand-in's HeapFree frees it.
  */
 #include <arpa/inet.h>
 #include <dirent.h>

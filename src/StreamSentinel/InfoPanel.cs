@@ -58,8 +58,11 @@ namespace StreamSentinel {
 			get { return this.addressFont; }
 			set 
 			{ 
+				// The panel's own default font is replaced by the shared settings font.
+				this.addressFont.Dispose();
 				this.addressFont = value;
 				// The icon font follows the size of the address font.
+				this.iconFont.Dispose();
 				this.iconFont = new Font(new FontFamily("Wingdings"), addressFont.Size);
 			}
 		}
@@ -69,7 +72,7 @@ namespace StreamSentinel {
 		public Font PanelTextFont
 		{
 			get { return this.priceFont; }
-			set { this.priceFont = value; }
+			set { this.priceFont.Dispose(); this.priceFont = value; }
 		}
 
 		/// <summary>
@@ -91,6 +94,7 @@ namespace StreamSentinel {
 			set
 			{
 				textColor = value;
+				fontBrush.Dispose();
 				fontBrush = new SolidBrush(textColor);
 			}
 		}
@@ -183,6 +187,7 @@ namespace StreamSentinel {
 			set
 			{
 				this.BackColor = value;
+				if (this.brush1 != null) this.brush1.Dispose();
 				// The brush is built from the current ClientRectangle and is not rebuilt on
 				// resize. It fades vertically from the color to half its intensity, for example
 				// (0,160,0) to (0,80,0). Alpha is dropped.
@@ -205,6 +210,11 @@ namespace StreamSentinel {
 				{
 					components.Dispose();
 				}
+				// The address and text fonts belong to the settings and are not disposed here.
+				pen1.Dispose();
+				fontBrush.Dispose();
+				iconFont.Dispose();
+				if (brush1 != null) brush1.Dispose();
 			}
 			base.Dispose(disposing);
 		}
@@ -466,16 +476,17 @@ namespace StreamSentinel {
 			{
 				// These are glyph characters in symbol fonts, not text.
 				case InfoPanelIcon.Inbound: // стрелка внутрь
-					font = new Font(new FontFamily("Wingdings"), addressFont.Size);
+					font = iconFont;
 					xpos += DrawString(e.Graphics, "и", font, fontBrush, xpos, GetLineOffset(0), Width - 15);
 					break;
 				case InfoPanelIcon.Outbound: // стрелка наружу
-					font = new Font(new FontFamily("Wingdings"), addressFont.Size);
+					font = iconFont;
 					xpos += DrawString(e.Graphics, "з", font, fontBrush, xpos, GetLineOffset(0), Width - 15);
 					break;
 				case InfoPanelIcon.Info:
-					font = new Font(new FontFamily("Webdings"), addressFont.Size);
+					font = new Font("Webdings", addressFont.Size);
 					xpos += DrawString(e.Graphics, "i", font, fontBrush, xpos, GetLineOffset(0), Width - 15);
+					font.Dispose();
 					break;
 			}
 

@@ -373,7 +373,10 @@ namespace StreamSentinel
                 openFileDialog.InitialDirectory = settings.SaveDirPath;
                 DialogResult result = openFileDialog.ShowDialog();
                 if (result == DialogResult.OK) {
-                    areas.LoadXML(openFileDialog.FileName);
+                    // Loaded into a new list, so a file that fails to load leaves the zones as they were.
+                    PriceAreas loaded = new PriceAreas();
+                    loaded.LoadXML(openFileDialog.FileName);
+                    areas = loaded;
                     ShowPanel(String.Format("Обновлено из {0}", Path.GetFileName(openFileDialog.FileName)));
                     settings.SaveDirPath = Path.GetDirectoryName(openFileDialog.FileName);
                     SaveAll();
@@ -929,6 +932,7 @@ namespace StreamSentinel
                     MessageEnqueue.AddCalback(MessageType.HostNameResolved, OnHostNameResolvedMessage);
                     MessageEnqueue.AddCalback(MessageType.HostNameResolvedError, OnHostNameResolvedMessage);
                     MessageEnqueue.AddCalback(MessageType.NewVersionAvailible, OnNewVersionAvailible);
+                    MessageEnqueue.AddCalback(MessageType.UpdateChecked, OnUpdateChecked);
                     MessageEnqueue.AddCalback(MessageType.AddressChecked, OnAddressChecked);
                     ApplicationProcess();
                 }
@@ -1226,6 +1230,7 @@ namespace StreamSentinel
         {
             RegistryKey rk = Registry.CurrentUser.CreateSubKey(RegPath);
             string regValue = (string)rk.GetValue(ValueName, null);
+            rk.Close();
             if (regValue != null) {
                 if (regValue == Application.ExecutablePath) return true;
             }
@@ -1251,35 +1256,45 @@ namespace StreamSentinel
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 Stream responseStream = response.GetResponseStream();
                 StreamReader responseReader = new StreamReader(responseStream, System.Text.Encoding.GetEncoding(1251));
-                string checkWord = responseReader.ReadLine();
-                // The response is read line by line: a check word, the version, the download link
-                // and the panel title. Anything else is ignored, and the check time is still
-                // recorded when the check word matches.
-                if (checkWord == "StreamSentinel") {
-                    string versionString = responseReader.ReadLine();
-                    // The server sends the version as a hexadecimal number in the same packed
-                    // layout as StrToVersion, so the two values compare directly.
-                    UInt32 availibleVersion = Convert.ToUInt32(versionString, 16);
-                    UInt32 currentVersion = StrToVersion(Application.ProductVersion);
-                    if (availibleVersion > currentVersion) {
-                        updateUrl = responseReader.ReadLine();
-                        updateTitle = responseReader.ReadLine();
-                        MessageEnqueue.SendMessage(MessageType.NewVersionAvailible);
+                try {
+                    string checkWord = responseReader.ReadLine();
+                    // The response is read line by line: a check word, the version, the download
+                    // link and the panel title. Anything else is ignored, and the check time is
+                    // recorded whatever the first line is.
+                    if (checkWord == "StreamSentinel") {
+                        string versionString = responseReader.ReadLine();
+                        // The server sends the version as a hexadecimal number in the same packed
+                        // layout as StrToVersion, so the two values compare directly.
+                        UInt32 availibleVersion = Convert.ToUInt32(versionString, 16);
+                        UInt32 currentVersion = StrToVersion(Application.ProductVersion);
+                        if (availibleVersion > currentVersion) {
+                            updateUrl = responseReader.ReadLine();
+                            updateTitle = responseReader.ReadLine();
+                            MessageEnqueue.SendMessage(MessageType.NewVersionAvailible);
+                        }
                     }
                     settings.lastUpdateCheck = DateTime.Now;
                 }
-                /* close all streams */
-                responseReader.Close();
-                responseStream.Close();
-                response.Close();
+                finally {
+                    /* close all streams */
+                    responseReader.Close();
+                    responseStream.Close();
+                    response.Close();
+                }
             }
             catch
             {
                 settings.lastUpdateCheck = DateTime.Now;
                 settings.lastUpdateCheck = settings.lastUpdateCheck.AddHours(-18);
             }
-            SaveAll();
+            // The settings are saved on the UI thread, in OnUpdateChecked.
+            MessageEnqueue.SendMessage(MessageType.UpdateChecked);
             noUpdateInProgress = true;
+        }
+
+        private static void OnUpdateChecked(Message m)
+        {
+            SaveAll();
         }
 
         private static void OnNewVersionAvailible(Message m)

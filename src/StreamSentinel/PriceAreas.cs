@@ -54,22 +54,27 @@ namespace StreamSentinel
 			// Открыть текстовый поток
 			StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(1251));
 
-			// Загрузить данные
-			if (useXmlData)
+			try
 			{
-				this.ParseXml(reader);
+				// Загрузить данные
+				if (useXmlData)
+				{
+					this.ParseXml(reader);
+				}
+				else
+				{
+					this.Parse(reader, MainPageUrl);
+				}
+				// Set only after parsing has finished without throwing.
+				this.lastUpdated = DateTime.Now;
 			}
-			else
+			finally
 			{
-				this.Parse(reader, MainPageUrl);
+				// Закрываем соединения
+				reader.Close();
+				stream.Close();
+				response.Close();
 			}
-			// Set only after parsing has finished without throwing.
-			this.lastUpdated = DateTime.Now;
-			
-			// Закрываем соединения
-			reader.Close();
-			stream.Close();
-			response.Close();
 		}
 
 		/// <summary>
@@ -100,6 +105,8 @@ namespace StreamSentinel
 			while (true)
 			{
 				buffer = sr.ReadLine();
+				if (buffer == null)
+					break;
 				if (!rTitleTR.IsMatch(buffer) && !sr.EndOfStream)
 					continue;
 				// A row marker found on the very last line is not processed, because the loop ends
@@ -157,6 +164,8 @@ namespace StreamSentinel
 			while (true)
 			{
 				buffer = sr.ReadLine();
+				if (buffer == null)
+					break;
 				if (!rTitleTR.IsMatch(buffer) && !sr.EndOfStream)
 					continue;
 				if (sr.EndOfStream)
@@ -207,9 +216,12 @@ namespace StreamSentinel
 				buffer = sr.ReadLine();
 				match = rDetailA.Match(buffer);
 				string detailUrl = match.Groups[1].ToString();
+				// A zone row without a detail link has no addresses and is skipped.
+				if (detailUrl == "")
+					continue;
 				if (detailUrl[0]=='?')
 				{
-					detailUrl = string.Format("{0}://{1}{2}{3}",urlMain.Scheme,urlMain.Host,urlMain.AbsolutePath,detailUrl);
+					detailUrl = string.Format("{0}://{1}{2}{3}",urlMain.Scheme,urlMain.Authority,urlMain.AbsolutePath,detailUrl);
 				}
 				else
 				{
@@ -222,10 +234,16 @@ namespace StreamSentinel
 				Stream stream = response.GetResponseStream();
 				StreamReader ssr = new StreamReader(stream, Encoding.GetEncoding(1251));
 				// Every kept zone costs one extra HTTP request to fetch its address ranges.
-				this.ParseAreas(ssr, areaInfo);
-				ssr.Close();
-				stream.Close();
-				response.Close();
+				try
+				{
+					this.ParseAreas(ssr, areaInfo);
+				}
+				finally
+				{
+					ssr.Close();
+					stream.Close();
+					response.Close();
+				}
 
 				// Добавить
 				this.areas.Add(areaInfo);
@@ -385,8 +403,8 @@ namespace StreamSentinel
 			{
 				// area
 				sw.WriteLine("\t<area name=\"{0}\" price=\"{1}\">",
-					area.Name,
-					area.Price
+					System.Security.SecurityElement.Escape(area.Name),
+					System.Security.SecurityElement.Escape(area.Price)
 					);
 				// network
 				for (int i = 0; i < area.areaAddressList.Length; i++)
@@ -479,9 +497,15 @@ namespace StreamSentinel
 		{
 			FileStream stream = File.OpenRead(fname);
 			StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(1251));
-			this.ParseXml(reader);
-			reader.Close();
-			stream.Close();
+			try
+			{
+				this.ParseXml(reader);
+			}
+			finally
+			{
+				reader.Close();
+				stream.Close();
+			}
 		}
 
 		/// <summary>
@@ -492,9 +516,15 @@ namespace StreamSentinel
 		{
 			FileStream stream = File.OpenRead(fname);
 			BinaryReader reader = new BinaryReader(stream);
-			this.Load(reader);
-			reader.Close();
-			stream.Close();
+			try
+			{
+				this.Load(reader);
+			}
+			finally
+			{
+				reader.Close();
+				stream.Close();
+			}
 		}
 
 		/// <summary>

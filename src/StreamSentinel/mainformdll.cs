@@ -17,5 +17,5 @@ namespace StreamSentinel
     /// </summary>
     enum MessageType { HostAddressResolved, HostAddressResolvedError, 
         HostNameResolved, HostNameResolvedError, 
-        AreaListUpdated, AreaListUpdateError, NewVersionAvailible, AddressChecked }
+        AreaListUpdated, AreaListUpdateError, NewVersionAvailible, AddressChecked, UpdateChecked }
 }

@@ -29,7 +29,7 @@ namespace System.Net.NetworkInformation
 				IntPtr pAdr = IntPtr.Zero;
 
 				AllocateAndGetTcpExTableFromStack(ref pAdr, true, h, 0, 2 );
-				if (pAdr != IntPtr.Zero) Marshal.FreeHGlobal(pAdr);
+				if (pAdr != IntPtr.Zero) HeapFree(h, 0, pAdr);
 			}
 			catch
 			{
@@ -46,6 +46,9 @@ namespace System.Net.NetworkInformation
 
 		[DllImport("kernel32", SetLastError=true)]
 		private static extern IntPtr GetProcessHeap();
+
+		[DllImport("kernel32", SetLastError=true)]
+		private static extern bool HeapFree(IntPtr heap, int flags, IntPtr block);
 		
 		/// <summary>
 		/// Port fields hold the port in network byte order in their low 16 bits; swapping the two
@@ -76,7 +79,7 @@ namespace System.Net.NetworkInformation
 			{
 				AllocateAndGetTcpExTableFromStack(ref pAdr, true, h, 0, 2 );
 				// The table begins with a row count; rows start directly after it.
-				uint count = (uint)(int)Marshal.ReadIntPtr(pAdr);
+				uint count = (uint)Marshal.ReadInt32(pAdr);
 				cnList = new TcpExConnectionInformation[count];
 				long currLPtr = pAdr.ToInt64() + sizeof(uint);
 				for (int i = 0; i < count; i++)
@@ -94,7 +97,7 @@ namespace System.Net.NetworkInformation
 						table.dwProcessId );
 					currLPtr += sizeOfTableRow;
 				}
-				Marshal.FreeHGlobal(pAdr);
+				HeapFree(h, 0, pAdr);
 			}
 			else
 			{
@@ -217,8 +220,9 @@ namespace System.Net.NetworkInformation
 					{
 						ic = Icon.FromHandle( iconOut );
 						bmp = new Bitmap( 16, 16 );
-						Graphics g = Graphics.FromImage( bmp );
-						g.DrawImage( ic.ToBitmap(), 0, 0, bmp.Width, bmp.Height );
+						using ( Graphics g = Graphics.FromImage( bmp ) )
+						using ( Bitmap large = ic.ToBitmap() )
+							g.DrawImage( large, 0, 0, bmp.Width, bmp.Height );
 						DestroyIcon( iconOut );
 					}
 				}
