@@ -127,13 +127,12 @@ namespace StreamSentinel
             menu.MenuItems.Add("-");
             menu.MenuItems.Add("Выход", new EventHandler(ClickClose));
             sysIcon.ContextMenu = menu;
-            // The handler is attached to MouseClick despite its name, and it reacts only to the
-            // left button.
-            sysIcon.MouseClick += new MouseEventHandler(sysIcon_MouseDoubleClick);
+            // The handler reacts only to the left button.
+            sysIcon.MouseClick += new MouseEventHandler(sysIcon_MouseClick);
             sysIcon.Visible = true;
         }
 
-        private static void sysIcon_MouseDoubleClick(object sender, MouseEventArgs e)
+        private static void sysIcon_MouseClick(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left) {
                 ClickShowConnections(sender, new EventArgs());
@@ -267,11 +266,11 @@ namespace StreamSentinel
         private static void ClickShowConnections(object sender, EventArgs e)
         {
             // временно включаем отображение всех соединений
-            bool wdic = settings.displayAllConnections;
+            bool displayAllConnections = settings.displayAllConnections;
             settings.displayAllConnections = true;
             CloseAllPanels();
             ShowConnections();
-            settings.displayAllConnections = wdic;
+            settings.displayAllConnections = displayAllConnections;
         }
 
         private static void StartBrowser(object address)
@@ -1038,7 +1037,7 @@ namespace StreamSentinel
                                                     TcpExConnectionInformation extraInformation, string[] extraText)
         {
             InfoPanel retPanel = null;
-            string srtIP = ipAddress.ToString();
+            string strIP = ipAddress.ToString();
             AreaInformation area = areas.GetArea(ipAddress);
             // The method returns null when the address is in no zone and only discounted
             // connections are displayed. Callers must allow for that.
@@ -1074,7 +1073,7 @@ namespace StreamSentinel
                         psa.Add(entries[cin.Index]);
                     }
                 }
-                retPanel = ShowPanel(srtIP, psa.ToArray(), style, icons);
+                retPanel = ShowPanel(strIP, psa.ToArray(), style, icons);
                 retPanel.SymbolIcon = infoIcon;
                 // In exclusive mode, other panels that IsLikePanel matches start closing, so one
                 // address shows only one panel.
@@ -1119,18 +1118,18 @@ namespace StreamSentinel
         private static InfoPanel DisplayExcludedAddressInfo(TCPMonitor sender, IPAddress ipAddress, bool exclusive, InfoPanelIcon infoIcon)
         {
             InfoPanel retPanel = null;
-            string srtIP = ipAddress.ToString();
+            string strIP = ipAddress.ToString();
             // Only earlier panels for the same address with the same icon are closed, so an
             // inbound and an outbound panel for that address can both stay.
             if (exclusive) {
                 object[] panels = infoPanels.ToArray();
                 foreach (InfoPanel p in panels) {
-                    if (p.Address == srtIP && p.SymbolIcon == infoIcon) {
+                    if (p.Address == strIP && p.SymbolIcon == infoIcon) {
                         p.Close();
                     }
                 }
             }
-            retPanel = ShowPanel(srtIP, "Исключаемый адрес", PanelStyle.AreaFree);
+            retPanel = ShowPanel(strIP, "Исключаемый адрес", PanelStyle.AreaFree);
             retPanel.SymbolIcon = infoIcon;
             if (settings.resolveHosts) {
                 string host = monitor.TryToResolve(ipAddress);
@@ -1478,7 +1477,7 @@ namespace StreamSentinel
         /// </summary>
         public static void CheckConfig(Properties prop)
         {
-            ApplicationSettings setorign = settings;
+            ApplicationSettings originalSettings = settings;
             CloseAllPanels();
             Settings = prop.Settings;
             ShowPanel("Stream Sentinel", "Полностью оплачиваемая зона", PanelStyle.AreaInternet);
@@ -1487,7 +1486,7 @@ namespace StreamSentinel
             ShowPanel("Stream Sentinel", "Сообщение об ошибке", PanelStyle.Error);
             ShowPanel("Stream Sentinel", "Стандартное сообщение", PanelStyle.Standart);
             ShowConnections();
-            Settings = setorign;
+            Settings = originalSettings;
         }
     }
 }

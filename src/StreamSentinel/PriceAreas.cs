@@ -550,7 +550,7 @@ namespace StreamSentinel
 		public AreaInformation GetArea(IPAddress address)
 		{
 			AreaInformation retval = null;
-			AreaAddress retval2 = null;
+			AreaAddress matchedAddress = null;
 			// Все зоны
 			foreach (AreaInformation area in this.areas)
 			{
@@ -564,7 +564,7 @@ namespace StreamSentinel
 						if (area.areaAddressList[i].Belongs(address))
 						{
 							retval = area;
-							retval2 = area.areaAddressList[i];
+							matchedAddress = area.areaAddressList[i];
 							break;                          
 						}
 					}
@@ -575,10 +575,10 @@ namespace StreamSentinel
 					for (int i = 0; i < area.areaAddressList.Length; i++)
 					{
 						// Если найден и ещё не установлено
-						if (area.areaAddressList[i].Belongs(address) && ((area.areaAddressList[i].Mask.Address & retval2.Mask.Address) == retval2.Mask.Address))
+						if (area.areaAddressList[i].Belongs(address) && ((area.areaAddressList[i].Mask.Address & matchedAddress.Mask.Address) == matchedAddress.Mask.Address))
 						{
 							retval = area;
-							retval2 = area.areaAddressList[i];
+							matchedAddress = area.areaAddressList[i];
 							break;
 						}
 					}

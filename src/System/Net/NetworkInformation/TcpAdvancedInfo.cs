@@ -202,28 +202,28 @@ namespace System.Net.NetworkInformation
 		{
 			if ( iconCached ) return iconCache;
 			string fn = GetProcessName();
-			IntPtr iconOut, iconOut2;
+			IntPtr iconLarge, iconSmall;
 			Bitmap bmp = null;
 			try
 			{
-				if ( ExtractIconEx( fn, 0, out iconOut, out iconOut2, 1 ) > 0 )
+				if ( ExtractIconEx( fn, 0, out iconLarge, out iconSmall, 1 ) > 0 )
 				{
 					Icon ic = null;
-					if ( iconOut2 != IntPtr.Zero )
+					if ( iconSmall != IntPtr.Zero )
 					{
-						ic = Icon.FromHandle( iconOut2 );
-						if ( iconOut != IntPtr.Zero ) DestroyIcon( iconOut );
+						ic = Icon.FromHandle( iconSmall );
+						if ( iconLarge != IntPtr.Zero ) DestroyIcon( iconLarge );
 						bmp = ic.ToBitmap();
-						DestroyIcon( iconOut2 );
+						DestroyIcon( iconSmall );
 					}
-					else if ( iconOut != IntPtr.Zero )
+					else if ( iconLarge != IntPtr.Zero )
 					{
-						ic = Icon.FromHandle( iconOut );
+						ic = Icon.FromHandle( iconLarge );
 						bmp = new Bitmap( 16, 16 );
 						using ( Graphics g = Graphics.FromImage( bmp ) )
 						using ( Bitmap large = ic.ToBitmap() )
 							g.DrawImage( large, 0, 0, bmp.Width, bmp.Height );
-						DestroyIcon( iconOut );
+						DestroyIcon( iconLarge );
 					}
 				}
 			}
