@@ -1,8 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
-
-using StreamSentinel;
+using System.Windows.Forms;
 
 namespace StreamSentinel
 {
@@ -134,12 +133,12 @@ namespace StreamSentinel
 			this.displayInboundConnections = false;
 
 			this.hotkeyShowConnections = false;
-			this.hkShowConnectionsModifiers = 0x30000;
-			this.hkShowConnectionsKey = 49;
+			this.hkShowConnectionsModifiers = (int)( Keys.Control | Keys.Shift );
+			this.hkShowConnectionsKey = (int)Keys.D1;
 
 			this.hotkeyCheckAddress = false;
-			this.hkCheckAddressModifiers = 0x30000;
-			this.hkCheckAddressKey = 50;
+			this.hkCheckAddressModifiers = (int)( Keys.Control | Keys.Shift );
+			this.hkCheckAddressKey = (int)Keys.D2;
 
 			// Панель
 			this.panelWidth = 220; // ширина панели
@@ -338,8 +337,7 @@ namespace StreamSentinel
 				checkForUpdates = br.ReadBoolean();
 				// The date is written with ToBinary, so it is read back with FromBinary, which
 				// keeps its DateTimeKind.
-				long packed = br.ReadInt64();
-				lastUpdateCheck = DateTime.FromBinary( packed );
+				lastUpdateCheck = DateTime.FromBinary( br.ReadInt64() );
 				useVariableInterval = br.ReadBoolean();
 				logging = br.ReadBoolean();
 				logFilename = br.ReadString();

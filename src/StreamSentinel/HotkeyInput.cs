@@ -167,9 +167,9 @@ namespace StreamSentinel
 		{
 			int value = (int)vkKey;
 			if (
-				(value == 18)||		// is ALT  (VK_ALT)
-				(value == 17)||		// is CTRL (VK_CONTROL)
-				(value == 16)		// is SHIFT(VK_SHIFT)
+				(vkKey == Keys.Menu)||		// is ALT  (VK_ALT)
+				(vkKey == Keys.ControlKey)||	// is CTRL (VK_CONTROL)
+				(vkKey == Keys.ShiftKey)		// is SHIFT(VK_SHIFT)
 				)
 			{
 				this.Text = "";

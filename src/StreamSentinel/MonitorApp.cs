@@ -212,9 +212,9 @@ namespace StreamSentinel
         private static void ClickExclude(object sender, EventArgs e)
         {
             if (currentForm == null) {
-                currentForm = new ExcludeForm();
-                ExcludeForm exForm = (ExcludeForm)currentForm;
+                ExcludeForm exForm = new ExcludeForm();
                 exForm.SetList(monitor.excludeList);
+                currentForm = exForm;
                 currentForm.FormClosed += ExcludeWindowClosed;
                 currentForm.Show();
             }
@@ -869,8 +869,8 @@ namespace StreamSentinel
                             foreach (InfoPanel infp in infoPanels) {
                                 if (infp.ShowStyle == ShowStyle.BottomLeft || infp.ShowStyle == ShowStyle.BottomRight) infp.Top += offseth;
                             }
-                            lowLimit[2] += offseth;
-                            lowLimit[3] += offseth;
+                            lowLimit[(int)ShowStyle.BottomLeft] += offseth;
+                            lowLimit[(int)ShowStyle.BottomRight] += offseth;
                         }
                         workarea = newarea;
                     }
@@ -1149,10 +1149,9 @@ namespace StreamSentinel
             bool outbound = sender.IsOutboundConnection(tcpInfo);
             // Inbound connections are skipped entirely unless the user has asked to see them.
             if (!outbound && !settings.displayInboundConnections) return null;
-            InfoPanel infoPanel = DisplayAddressInfo(sender, tcpInfo.RemoteEndPoint.Address, settings.exclusiveWindow, 
-                                                    outbound ? InfoPanelIcon.Outbound : InfoPanelIcon.Inbound, 
-                                                    ShowConnectionNumber, (TcpExConnectionInformation)tcpInfo, null);
-            return infoPanel;
+            return DisplayAddressInfo(sender, tcpInfo.RemoteEndPoint.Address, settings.exclusiveWindow, 
+                                      outbound ? InfoPanelIcon.Outbound : InfoPanelIcon.Inbound, 
+                                      ShowConnectionNumber, (TcpExConnectionInformation)tcpInfo, null);
         }
         #region * monitor event handlers *
         private static void OnHostResolved(TCPMonitor sender, IPAddress address, IPHostEntry entry)
@@ -1392,7 +1391,7 @@ namespace StreamSentinel
             InfoPanel retPanel = new InfoPanel(title, settings.displayTime, settings.autohidePanel);
             retPanel.Title = title;
             retPanel.Width = settings.panelWidth;
-            retPanel.Opacity = (double)settings.opacityIndex;
+            retPanel.Opacity = settings.opacityIndex;
             retPanel.TextColor = fgColor;
             retPanel.PanelFont = settings.panelFont;
             retPanel.PanelTextFont = settings.panelTextFont;

@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-
 namespace System.Net.NetworkInformation
 {
     /// <summary>

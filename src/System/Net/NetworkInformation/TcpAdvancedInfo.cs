@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 
 namespace System.Net.NetworkInformation
